@@ -132,7 +132,7 @@ namespace BackupBox.Updater {
         private static bool IsUnder(string root, string path) {
             // The trailing separator keeps a sibling folder from matching: with root "C:\App",
             // "C:\App2\x.dll" fails because the prefix is "C:\App\".
-            var r = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+            var r = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             return Path.GetFullPath(path).StartsWith(r, StringComparison.OrdinalIgnoreCase);
         }
 
@@ -142,7 +142,7 @@ namespace BackupBox.Updater {
                 foreach (var f in Directory.GetFiles(backup, "*", SearchOption.AllDirectories)) {
                     // Strips the backup prefix to get the relative path, e.g.
                     // "C:\App\backup\bin\a.dll" becomes "bin\a.dll".
-                    var rel = f.Substring(backup.Length).TrimStart('\\');
+                    var rel = f.Substring(backup.Length).TrimStart(Path.DirectorySeparatorChar);
                     var target = Path.Combine(dir, rel);
                     try {
                         var p = Path.GetDirectoryName(target);
