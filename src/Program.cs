@@ -29,12 +29,14 @@ namespace BackupBox.Updater {
                 // 1) 先等主程序真正退出。锁会一直到进程真退了才放。
                 SweepOldRunners();
                 // Waiting and the hash check both come before any file is touched, so exit codes
-                // 3, 4 and 5 leave the install folder unchanged.
+                // 3, 4 and 5 leave the install folder unchanged. After 4 and 5 the application has
+                // already exited, so it is started again.
                 if (!WaitUntilGone(pid, log)) return 3;
 
-                if (!File.Exists(zip)) { Line(log, "升级包不存在"); return 4; }
+                if (!File.Exists(zip)) { Line(log, "升级包不存在"); StartTarget(dir, exe, log); return 4; }
                 if (!string.IsNullOrEmpty(sha) && !HashOk(zip, sha)) {
                     Line(log, "SHA256 校验不通过，放弃安装（什么都没动）");
+                    StartTarget(dir, exe, log);
                     return 5;
                 }
 
@@ -87,7 +89,9 @@ namespace BackupBox.Updater {
 
         private static bool ExtractWithBackup(string zip, string dir, string backup, string log) {
             // 备份目录先清空，只记这次升级替换掉的文件，回滚就是把它一层层还回去。
-            try { if (Directory.Exists(backup)) { Directory.Delete(backup, true); } } catch { }
+            // A backup folder that cannot be cleared throws before any file is touched, so a
+            // rollback never restores stale copies.
+            if (Directory.Exists(backup)) { Directory.Delete(backup, true); }
 
             var touched = new List<string>();
             try {

@@ -91,8 +91,11 @@ namespace BackupBox.Updater.Tests {
             Assert.Equal(5, Run("--sha", new string('0', 64)));
             Assert.Equal("old", Text("a.txt"));
             Assert.True(File.Exists(zip));
+            Assert.True(Started());
+            File.Delete(Path.Combine(dir, "started.txt"));
             File.Delete(zip);
             Assert.Equal(4, Run());
+            Assert.True(Started());
         }
 
         [Fact]
