@@ -81,7 +81,7 @@ namespace BackupBox.Updater {
                     // elapsed time.
                     if (p.WaitForExit(500)) return true;    // 退了
                 }
-                System.Threading.Thread.Sleep(200);
+                Thread.Sleep(200);
             }
             Line(log, "等待主程序退出超时（" + (WaitMainExitMs / 1000) + "s），未做任何改动");
             return false;
